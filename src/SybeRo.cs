@@ -46,14 +46,13 @@ class SybeRo
 
         stage = "Dosya okuma";
         var stream = new InMemoryRandomAccessStream();
-        var writer = new DataWriter(stream.GetOutputStreamAt(0));
-        try {
+        using (var writer = new DataWriter(stream.GetOutputStreamAt(0))) {
             writer.WriteBytes(File.ReadAllBytes(Path.GetFullPath(filename)));
             Wait(writer.StoreAsync());
             // Detaching lets the writer be disposed without closing the memory stream the decoder
             // reads next.
             writer.DetachStream();
-        } finally { if (writer != null) writer.Dispose(); }
+        }
         // Rewinds so the decoder starts at the first byte of the image.
         stream.Seek(0);
 
@@ -99,11 +98,10 @@ class SybeRo
             ScaledWidth = (uint)(decoder.PixelWidth * scale),
             ScaledHeight = (uint)(decoder.PixelHeight * scale)
         };
-        var bitmap = Wait(decoder.GetSoftwareBitmapAsync(
+        using (var bitmap = Wait(decoder.GetSoftwareBitmapAsync(
             BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,
             ExifOrientationMode.RespectExifOrientation,
-            ColorManagementMode.DoNotColorManage));
-        try {
+            ColorManagementMode.DoNotColorManage))) {
             var result = Wait(engine.RecognizeAsync(bitmap));
             var lines = new List<string>();
             foreach (var line in result.Lines) {
@@ -114,6 +112,5 @@ class SybeRo
             }
             return string.Join("\n", lines);
         }
-        finally { if (bitmap != null) bitmap.Dispose(); }
     }
 }
